@@ -85,7 +85,7 @@ static class MeetingHelper {
             try {
                 using (RegistryKey app = parent.OpenSubKey(sub, false)) {
                     if (app == null) continue;
-                    if (!nonPackaged && sub == "NonPackaged") {
+                    if (!nonPackaged && string.Equals(sub, "NonPackaged", StringComparison.OrdinalIgnoreCase)) {
                         Collect(app, true, apps);   // desktop binaries
                         continue;
                     }
